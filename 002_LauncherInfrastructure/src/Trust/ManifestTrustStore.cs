@@ -27,7 +27,7 @@ public sealed class ManifestTrustStore : IManifestTrustStore
     /// gen-N holds the manifest, its signature file and the COMPLETE marker. The manifest and
     /// signature names are reused for the mirror copies placed directly in the install root.
     /// </summary>
-    public const string TrustDirectoryName = ".promu-trust";
+    public const string TrustDirectoryName = ".syvania-trust";
     public const string ActiveGenFileName = "active.gen";
     public const string WatermarkFileName = "accepted-watermark.json";
     public const string CompleteMarkerName = "COMPLETE";
@@ -113,7 +113,7 @@ public sealed class ManifestTrustStore : IManifestTrustStore
             return FailPromote(
                 ManifestTrustStoreStatus.RefusedNoAccept,
                 auth.UsedUnsignedLabPath
-                    ? "Unsigned Lab fixtures cannot be promoted into .promu-trust generations."
+                    ? $"Unsigned Lab fixtures cannot be promoted into {TrustDirectoryName} generations."
                     : auth.Summary);
         }
 

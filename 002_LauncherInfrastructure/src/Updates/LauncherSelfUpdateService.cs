@@ -252,7 +252,7 @@ public sealed class LauncherSelfUpdateService : ILauncherSelfUpdateService
             var workDir = Path.GetDirectoryName(exePath) ?? Environment.CurrentDirectory;
             // UseShellExecute starts the new image through the shell as a separate process; the
             // returned Process is neither kept nor waited on.
-            Process.Start(new ProcessStartInfo
+            System.Diagnostics.Process.Start(new ProcessStartInfo
             {
                 FileName = exePath,
                 WorkingDirectory = workDir,
