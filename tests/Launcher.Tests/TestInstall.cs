@@ -126,7 +126,7 @@ internal static class TestEnvironment
     [ModuleInitializer]
     internal static void PointUserFoldersAtTemp()
     {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(UserFolders, "data"));
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(UserFolders, "config"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(UserFolders, "data")).FullName);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(UserFolders, "config")).FullName);
     }
 }
