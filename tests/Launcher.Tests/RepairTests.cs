@@ -7,8 +7,12 @@ using Launcher.Models;
 
 namespace Launcher.Tests;
 
-public sealed class RepairTests
+public sealed class RepairTests : IDisposable
 {
+    private readonly TestInstall _install = new(UpdateTrustFlavor.Lab);
+    private readonly TestChannel _channel = new();
+    private readonly LauncherSettings _settings;
+
     private static readonly (string Path, string Content)[] Files =
     {
         ("Main.exe", "client image"),
@@ -16,92 +20,83 @@ public sealed class RepairTests
         ("Data/Local/Text.bmd", "texts"),
     };
 
-    private static (TestInstall Install, TestChannel Channel, LauncherSettings Settings) Setup()
+    public RepairTests()
     {
-        var install = new TestInstall(UpdateTrustFlavor.Lab);
-        var channel = new TestChannel();
-        var settings = install.Settings;
-        settings.UpdateBaseUrl = channel.BaseUrl;
-        return (install, channel, settings);
+        _settings = _install.Settings;
+        _settings.UpdateBaseUrl = _channel.BaseUrl;
+    }
+
+    public void Dispose()
+    {
+        _channel.Dispose();
+        _install.Dispose();
     }
 
     [Fact]
     public async Task Repair_restores_missing_and_modified_files_then_finds_the_client_up_to_date()
     {
-        var (install, channel, settings) = Setup();
-        using var _ = install;
-        using var __ = channel;
-        channel.Publish(install, "1.47.0", Files);
-        install.WriteFile("Main.exe", "client image");
-        install.WriteFile("Data/Local/Text.bmd", "TEXTS");
+        _channel.Publish(_install, "1.47.0", Files);
+        _install.WriteFile("Main.exe", "client image");
+        _install.WriteFile("Data/Local/Text.bmd", "TEXTS");
 
-        var repaired = await install.Orchestrator.RepairClientAsync(settings);
+        var repaired = await _install.Orchestrator.RepairClientAsync(_settings);
         Assert.Equal(ClientRepairPhase.Complete, repaired.Phase);
         Assert.True(repaired.CanStart, repaired.Summary);
-        Assert.Equal("items", File.ReadAllText(install.PathOf("Data/Item.bmd")));
-        Assert.Equal("texts", File.ReadAllText(install.PathOf("Data/Local/Text.bmd")));
+        Assert.Equal("items", File.ReadAllText(_install.PathOf("Data/Item.bmd")));
+        Assert.Equal("texts", File.ReadAllText(_install.PathOf("Data/Local/Text.bmd")));
 
-        var objectsBefore = channel.ObjectRequests.Count();
-        var again = await install.Orchestrator.RepairClientAsync(settings);
+        var objectsBefore = _channel.ObjectRequests.Count();
+        var again = await _install.Orchestrator.RepairClientAsync(_settings);
         Assert.Equal(ClientRepairPhase.UpToDate, again.Phase);
         Assert.True(again.CanStart);
-        Assert.Equal(objectsBefore, channel.ObjectRequests.Count());
+        Assert.Equal(objectsBefore, _channel.ObjectRequests.Count());
     }
 
     [Fact]
     public async Task An_object_that_does_not_match_its_hash_is_not_applied()
     {
-        var (install, channel, settings) = Setup();
-        using var _ = install;
-        using var __ = channel;
-        channel.Publish(install, "1.47.0", Files);
-        channel.Put("Data/Item.bmd", "ITEMS");
-        install.WriteFile("Main.exe", "client image");
-        install.WriteFile("Data/Local/Text.bmd", "texts");
-        install.WriteFile("Data/Item.bmd", "local");
+        _channel.Publish(_install, "1.47.0", Files);
+        _channel.Put("Data/Item.bmd", "ITEMS");
+        _install.WriteFile("Main.exe", "client image");
+        _install.WriteFile("Data/Local/Text.bmd", "texts");
+        _install.WriteFile("Data/Item.bmd", "local");
 
-        var result = await install.Orchestrator.RepairClientAsync(settings);
+        var result = await _install.Orchestrator.RepairClientAsync(_settings);
         Assert.Equal(ClientRepairPhase.Failed, result.Phase);
         Assert.Contains("Data/Item.bmd", result.Summary);
-        Assert.Equal("local", File.ReadAllText(install.PathOf("Data/Item.bmd")));
-        Assert.Empty(Directory.GetFiles(install.PathOf(SafeFileApplier.UpdateDirectoryName), "*.partial"));
+        Assert.Equal("local", File.ReadAllText(_install.PathOf("Data/Item.bmd")));
+        Assert.Empty(Directory.GetFiles(_install.PathOf(SafeFileApplier.UpdateDirectoryName), "*.partial"));
     }
 
     [Fact]
     public async Task A_channel_manifest_older_than_the_accepted_one_is_refused()
     {
-        var (install, channel, settings) = Setup();
-        using var _ = install;
-        using var __ = channel;
-        install.Install("1.48.0", Files);
-        Assert.True((await install.Orchestrator.VerifyManifestAsync(settings)).CanStart);
-        channel.Publish(install, "1.47.0", Files);
+        _install.Install("1.48.0", Files);
+        Assert.True((await _install.Orchestrator.VerifyManifestAsync(_settings)).CanStart);
+        _channel.Publish(_install, "1.47.0", Files);
 
-        var result = await install.Orchestrator.RepairClientAsync(settings);
+        var result = await _install.Orchestrator.RepairClientAsync(_settings);
         Assert.Equal(ClientRepairPhase.Failed, result.Phase);
         Assert.Contains("Rollback", result.Summary);
-        Assert.Equal("1.48.0", (await install.Orchestrator.VerifyManifestAsync(settings)).ManifestVersion);
+        Assert.Equal("1.48.0", (await _install.Orchestrator.VerifyManifestAsync(_settings)).ManifestVersion);
     }
 
     [Fact]
     public async Task A_changed_launcher_is_swapped_last_and_asks_for_a_restart()
     {
-        var (install, channel, settings) = Setup();
-        using var _ = install;
-        using var __ = channel;
         var files = Files.Append((LauncherSelfUpdateService.LauncherFileName, "new launcher")).ToArray();
-        channel.Publish(install, "1.47.0", files);
+        _channel.Publish(_install, "1.47.0", files);
         foreach (var (path, content) in Files)
         {
-            install.WriteFile(path, content);
+            _install.WriteFile(path, content);
         }
 
-        install.WriteFile(LauncherSelfUpdateService.LauncherFileName, "old launcher");
+        _install.WriteFile(LauncherSelfUpdateService.LauncherFileName, "old launcher");
 
-        var result = await install.Orchestrator.RepairClientAsync(settings);
+        var result = await _install.Orchestrator.RepairClientAsync(_settings);
         Assert.Equal(ClientRepairPhase.RestartRequired, result.Phase);
         Assert.True(result.RequiresLauncherRestart);
-        Assert.Equal(install.PathOf(LauncherSelfUpdateService.LauncherFileName), result.NewLauncherPath);
+        Assert.Equal(_install.PathOf(LauncherSelfUpdateService.LauncherFileName), result.NewLauncherPath);
         Assert.Equal("new launcher", File.ReadAllText(result.NewLauncherPath!));
         Assert.Equal("old launcher", File.ReadAllText(result.NewLauncherPath + LauncherSelfUpdateService.BackupSuffix));
     }
@@ -109,11 +104,8 @@ public sealed class RepairTests
     [Fact]
     public async Task A_cancelled_repair_throws_and_leaves_no_partial()
     {
-        var (install, channel, settings) = Setup();
-        using var _ = install;
-        using var __ = channel;
-        channel.Publish(install, "1.47.0", Files);
-        install.WriteFile("Main.exe", "client image");
+        _channel.Publish(_install, "1.47.0", Files);
+        _install.WriteFile("Main.exe", "client image");
 
         using var cts = new CancellationTokenSource();
         var progress = new InlineProgress<ClientRepairProgress>(p =>
@@ -125,11 +117,11 @@ public sealed class RepairTests
         });
 
         await Assert.ThrowsAnyAsync<OperationCanceledException>(
-            () => install.Orchestrator.RepairClientAsync(settings, progress, cts.Token));
-        Assert.Empty(Directory.GetFiles(install.PathOf(SafeFileApplier.UpdateDirectoryName), "*.partial"));
+            () => _install.Orchestrator.RepairClientAsync(_settings, progress, cts.Token));
+        Assert.Empty(Directory.GetFiles(_install.PathOf(SafeFileApplier.UpdateDirectoryName), "*.partial"));
         foreach (var (path, content) in Files)
         {
-            Assert.True(!File.Exists(install.PathOf(path)) || File.ReadAllText(install.PathOf(path)) == content, path);
+            Assert.True(!File.Exists(_install.PathOf(path)) || File.ReadAllText(_install.PathOf(path)) == content, path);
         }
     }
 }
