@@ -38,9 +38,7 @@ public sealed class CdnObjectUrlResolver : ICdnObjectUrlResolver
         // Example: base https://cdn/ch/ and path "data/Item 1.bmd" give https://cdn/ch/data/Item%201.bmd.
         var relative = string.Join('/', ManifestPathSafety.NormalizeManifestPath(entry.Path).Split('/').Select(Uri.EscapeDataString));
         var candidate = new Uri(baseUri, relative);
-        if (!string.Equals(candidate.Scheme, baseUri.Scheme, StringComparison.OrdinalIgnoreCase) ||
-            !string.Equals(candidate.Host, baseUri.Host, StringComparison.OrdinalIgnoreCase) ||
-            candidate.Port != baseUri.Port)
+        if (!UpdateChannelManifestFetcher.OriginsEqual(baseUri, candidate))
         {
             error = $"Object URL for '{entry.Path}' leaves the update channel origin.";
             return false;

@@ -188,7 +188,7 @@ public sealed class UpdateChannelManifestFetcher : IUpdateChannelManifestFetcher
     /// Path and query are ignored, and only scheme, host (ignoring case) and port must match. Uri
     /// fills in default ports, so an implicit 443 equals an explicit one.
     /// </summary>
-    private static bool OriginsEqual(Uri a, Uri b)
+    internal static bool OriginsEqual(Uri a, Uri b)
     {
         return string.Equals(a.Scheme, b.Scheme, StringComparison.OrdinalIgnoreCase) &&
                string.Equals(a.Host, b.Host, StringComparison.OrdinalIgnoreCase) &&
