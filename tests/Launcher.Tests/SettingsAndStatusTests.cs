@@ -58,6 +58,9 @@ public sealed class SettingsAndStatusTests
         var online = await status.GetStatusAsync();
         Assert.Equal(ServerAvailability.Online, online.Availability);
         Assert.Equal("Status: Online", online.DisplayText);
+        using var cancelled = new CancellationTokenSource();
+        cancelled.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => status.GetStatusAsync(cancelled.Token));
 
         listener.Stop();
         Assert.Equal("Status: Offline", (await status.GetStatusAsync()).DisplayText);

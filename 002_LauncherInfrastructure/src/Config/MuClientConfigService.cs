@@ -158,9 +158,10 @@ public sealed class MuClientConfigService : IMuClientConfigService
 
         string body = match.Groups["body"].Value;
         // The key must begin a line and be followed by optional spaces and "=". This keeps "Width"
-        // from matching "WidthX=". Only the first matching line is replaced.
+        // from matching "WidthX=". Only the first matching line is replaced, up to but not
+        // including its line break, so a "\r\n" line keeps its "\r".
         Regex keyRegex = new(
-            "^" + Regex.Escape(key) + "\\s*=.*$",
+            "^" + Regex.Escape(key) + "\\s*=[^\\r\\n]*",
             RegexOptions.CultureInvariant | RegexOptions.IgnoreCase | RegexOptions.Multiline);
 
         if (keyRegex.IsMatch(body))

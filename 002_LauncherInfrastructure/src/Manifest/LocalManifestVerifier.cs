@@ -398,13 +398,14 @@ public sealed class LocalManifestVerifier : ILocalManifestVerifier
                 });
             }
 
-            // Nach dem Hash-Lauf erneut stat (mtime kann sich während des Hashens ändern)
-            // und umgebenden Cache-Index (size, lastWriteTimeUtc) aktualisieren.
+            // Nach dem Hash-Lauf erneut stat (mtime kann sich während des Hashens ändern).
             info.Refresh();
-            // The hash is cached under the refreshed size and timestamp even when it does not
-            // match. A later run with an unchanged file then skips the cache only because the
-            // comparison at the cache check fails, and hashes again.
-            _hashCache.Set(rel, info.Length, info.LastWriteTimeUtc.Ticks, actual);
+            // The hash is cached under the size and timestamp read before hashing, even when it
+            // does not match, so a file rewritten while it was hashed has a newer timestamp than
+            // its row and is hashed again by the next run. A later run with an unchanged file
+            // skips the cache only because the comparison at the cache check fails, and hashes
+            // again.
+            _hashCache.Set(rel, entry.Size, mtimeTicks, actual);
 
             // Reaching here means the size matched, so a failure at this point is purely a content
             // difference.

@@ -74,7 +74,7 @@ public sealed class TcpConnectServerStatusProvider : IServerStatusProvider
         {
             _logger.LogDebug(ex, "Connect Server probe failed for {Host}:{Port}", host, port);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _logger.LogWarning(ex, "Unexpected Connect Server probe error for {Host}:{Port}", host, port);
             return new ServerStatusSnapshot

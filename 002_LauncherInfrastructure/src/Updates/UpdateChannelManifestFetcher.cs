@@ -120,9 +120,17 @@ public sealed class UpdateChannelManifestFetcher : IUpdateChannelManifestFetcher
             var targetManifest = Path.Combine(installRoot, "manifest.json");
             var targetSig = targetManifest + ".sig";
             // Copies rather than moves, so the finally block can remove the staged files either
-            // way.
-            File.Copy(stagingManifest, targetManifest, overwrite: true);
-            File.Copy(stagingSig, targetSig, overwrite: true);
+            // way. A failed copy is a failed result; a root pair left half-written by it is put
+            // back from the active generation by the trust store's recovery.
+            try
+            {
+                File.Copy(stagingManifest, targetManifest, overwrite: true);
+                File.Copy(stagingSig, targetSig, overwrite: true);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                return Fail($"Installing the channel Manifest pair failed: {ex.Message}");
+            }
 
             _logger.LogInformation(
                 "Installed channel Manifest pair into {Root} from {Base} keyId={KeyId}",

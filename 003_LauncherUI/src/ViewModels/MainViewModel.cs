@@ -601,13 +601,17 @@ public partial class MainViewModel : ObservableObject
         }
         finally
         {
-            IsVerifying = false;
-            UpdateCommandStates();
-            // _lastVerify may still hold an earlier run's result when this run failed or was
-            // cancelled, and the bar is filled from it.
-            if (VerifyProgress < 100 && _lastVerify is not null && !_lastVerify.WasCancelled)
+            // A run that a newer check cancelled leaves the flags and the bar to that check.
+            if (token == _verifyCts.Token)
             {
-                VerifyProgress = 100;
+                IsVerifying = false;
+                UpdateCommandStates();
+                // _lastVerify may still hold an earlier run's result when this run failed or was
+                // cancelled, and the bar is filled from it.
+                if (VerifyProgress < 100 && _lastVerify is not null && !_lastVerify.WasCancelled)
+                {
+                    VerifyProgress = 100;
+                }
             }
         }
     }
@@ -698,7 +702,7 @@ public partial class MainViewModel : ObservableObject
             return "Client check failed.";
         }
 
-        if (message.Length <= 160)
+        if (message.Length <= 158)
         {
             return message;
         }
