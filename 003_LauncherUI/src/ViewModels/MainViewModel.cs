@@ -570,11 +570,15 @@ public partial class MainViewModel : ObservableObject
         {
             var result = await _orchestrator.VerifyManifestAsync(_settings, progress, token, forceFullHash).ConfigureAwait(true);
             // Also covers a cancel that arrives after the orchestrator returns. Cancelled results
-            // never replace _lastVerify.
+            // never replace _lastVerify, and a run that a newer check cancelled leaves the texts to it.
             if (token.IsCancellationRequested || result.WasCancelled)
             {
-                ClientStatusText = "Cancelled";
-                StatusMessage = result.Summary;
+                if (token == _verifyCts.Token)
+                {
+                    ClientStatusText = "Cancelled";
+                    StatusMessage = result.Summary;
+                }
+
                 return;
             }
 
@@ -589,8 +593,11 @@ public partial class MainViewModel : ObservableObject
         }
         catch (OperationCanceledException)
         {
-            ClientStatusText = "Cancelled";
-            StatusMessage = "Client check cancelled.";
+            if (token == _verifyCts.Token)
+            {
+                ClientStatusText = "Cancelled";
+                StatusMessage = "Client check cancelled.";
+            }
         }
         catch (Exception ex)
         {
