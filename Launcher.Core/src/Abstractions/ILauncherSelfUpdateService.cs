@@ -3,7 +3,7 @@ using Launcher.Models;
 namespace Launcher.Core.Abstractions;
 
 /// <summary>
-/// Atomic LauncherUa.exe swap. Called by orchestrator during repair when
+/// Atomic LauncherUa.exe swap. Called by orchestrator during repair when
 /// LauncherUa.exe has a newer hash than the running binary. Single-shot — does NOT loop.
 /// </summary>
 public interface ILauncherSelfUpdateService

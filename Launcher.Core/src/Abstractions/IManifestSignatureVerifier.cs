@@ -3,7 +3,7 @@ using Launcher.Models;
 namespace Launcher.Core.Abstractions;
 
 /// <summary>
-/// Ed25519 + RSA-4096 combiner per PathD.md §8.4. Pure crypto over a byte blob + envelope.
+/// Ed25519 + RSA-4096 combiner. Pure crypto over a byte blob + envelope.
 /// </summary>
 public interface IManifestSignatureVerifier
 {

@@ -7,7 +7,7 @@ using Launcher.Models;
 namespace Launcher.Core.Abstractions;
 
 /// <summary>
-/// Performs the Phase 7A authenticated load (PathD.md §8.6):
+/// Performs the authenticated load:
 ///   • First bless: manifest.json is canonical source; build SignedManifestData; verify; regenerate
 ///     manifest.json (idempotent) and enrich legacy snapshot only.
 ///   • Steady state: manifest.signed.json + active manifest.generated.json; rev-compliance; sig verify.

@@ -17,7 +17,7 @@ public interface ITrustedManifestSnapshotProvider
         CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Returns true when disk still matches the snapshot revision identity (P7B).
+    /// Returns true when disk still matches the snapshot revision identity.
     /// Use before commit-publishing rehashed verification state.
     /// </summary>
     Task<bool> IsSnapshotStillCurrentAsync(

@@ -9,7 +9,7 @@ namespace Launcher.Core.Abstractions;
 /// <summary>
 /// Downloads signed manifest / signature / payload into <paramref name="installRoot"/> via
 /// <c>.updates\.part</c>, runs in-memory staging checks (sha, rev watermark, keyId/pin, optional
-/// cross-check + §8.6.1 pre-promotion), then calls trust store
+/// cross-check + pre-promotion), then calls trust store
 /// <see cref="IManifestTrustStore.TryPromoteAsync"/> (same install-root verifier lock order).
 /// </summary>
 public interface IUpdateChannelManifestFetcher

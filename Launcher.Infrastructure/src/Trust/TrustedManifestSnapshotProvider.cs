@@ -93,7 +93,7 @@ public sealed class TrustedManifestSnapshotProvider : ITrustedManifestSnapshotPr
     {
         ArgumentNullException.ThrowIfNull(snapshot);
 
-        // Trusted Lab path (v1.9.10.15): manifest at install root only, no .syvania-trust generation.
+        // Trusted Lab path: manifest at install root only, no .syvania-trust generation.
         // Long-running loops (update plan/apply) call this API; absent generation must not hard-fail.
         if (snapshot.IsLabRootFallback || snapshot.Generation is null)
         {

@@ -19,7 +19,7 @@ namespace Launcher.Infrastructure.Updates;
 
 /// <summary>
 /// Streams a Manifest object to disk with a best-effort progress callback and bounded retries.
-/// Does NOT compare SHA-256 for full files — caller owns post-stream verification (Phase 2.6).
+/// Does NOT compare SHA-256 for full files — caller owns post-stream verification.
 /// </summary>
 public sealed class ManifestObjectDownloader : IManifestObjectDownloader
 {
