@@ -4,15 +4,11 @@
  */
 namespace Launcher.Models;
 
-/// <summary>
-/// Repair phases. Complete and Completed are one state, as are UpToDate and Ready: the repair
-/// service and the orchestrator use the first names, the main window the second.
-/// </summary>
+/// <summary>Repair phases, as reported in progress and in the result.</summary>
 public enum ClientRepairPhase
 {
     Checking,
     UpToDate,
-    Ready = UpToDate,
     RepairRequired,
     Downloading,
     DownloadingFile,
@@ -23,7 +19,6 @@ public enum ClientRepairPhase
     UpdatingLauncher,
     RestartRequired,
     Complete,
-    Completed = Complete,
     Cancelled,
     Failed,
 }

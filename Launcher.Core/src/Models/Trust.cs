@@ -109,19 +109,13 @@ public sealed class AcceptedWatermark
     public int Generation { get; init; }
 }
 
-/// <summary>
-/// Candidate against the accepted watermark. Duplicate and IdenticalReplay are one outcome, as are
-/// InvalidInput and RefusedUnparseable: the comparer returns the first names, the store reads the
-/// second.
-/// </summary>
+/// <summary>Candidate against the accepted watermark.</summary>
 public enum WatermarkCompareOutcome
 {
     Accepted,
     Duplicate,
-    IdenticalReplay = Duplicate,
     Rollback,
     InvalidInput,
-    RefusedUnparseable = InvalidInput,
 }
 
 public enum ManifestTrustStoreStatus

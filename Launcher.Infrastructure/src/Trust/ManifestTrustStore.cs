@@ -140,7 +140,7 @@ public sealed class ManifestTrustStore : IManifestTrustStore
         // with the candidate's channel, version, timestamp and hash.
         var cmp = _comparer.Compare(watermark, parsed.Channel, parsed.ClientVersion, parsed.GeneratedUtc, hash);
 
-        // Only Rollback, RefusedUnparseable and IdenticalReplay stop here; every other outcome
+        // Only Rollback, InvalidInput and Duplicate stop here; every other outcome
         // falls through to writing a new generation.
         switch (cmp)
         {
@@ -148,11 +148,11 @@ public sealed class ManifestTrustStore : IManifestTrustStore
                 return FailPromote(
                     ManifestTrustStoreStatus.RefusedRollback,
                     $"Rollback blocked: candidate {parsed.ClientVersion}@{parsed.GeneratedUtc} vs watermark {watermark?.ClientVersion}@{watermark?.GeneratedUtc}.");
-            case WatermarkCompareOutcome.RefusedUnparseable:
+            case WatermarkCompareOutcome.InvalidInput:
                 return FailPromote(ManifestTrustStoreStatus.RefusedUnparseable, "Cannot compare ReleaseId (invalid clientVersion or generatedUtc).");
             // Re-accepting the same manifest creates no generation, but the active generation's
             // pair is still copied back into the install root if the mirrors differ.
-            case WatermarkCompareOutcome.IdenticalReplay:
+            case WatermarkCompareOutcome.Duplicate:
                 var active = await TryReadActiveGenerationAsync(root, cancellationToken).ConfigureAwait(false);
                 await EnsureMirrorsMatchGenerationAsync(root, active, cancellationToken).ConfigureAwait(false);
                 return new ManifestTrustPromoteResult

@@ -404,9 +404,9 @@ public partial class MainViewModel : ObservableObject
                 ApplyVerifyResult(result.FinalVerification);
                 // Restores the phase status, because ApplyVerifyResult may have replaced it.
                 ClientStatusText = PhaseToStatus(result.Phase);
-                if (result.Phase is ClientRepairPhase.Ready or ClientRepairPhase.Completed)
+                if (result.Phase is ClientRepairPhase.UpToDate or ClientRepairPhase.Complete)
                 {
-                    ClientStatusText = result.Phase is ClientRepairPhase.Ready ? "Ready" : "Completed";
+                    ClientStatusText = result.Phase is ClientRepairPhase.UpToDate ? "Ready" : "Completed";
                 }
             }
         }
@@ -641,7 +641,7 @@ public partial class MainViewModel : ObservableObject
         if (!result.ManifestLoaded && result.IsLabTrustFallback && result.CanStart)
         {
             ClientStatusText = "Ready";
-            RepairPhaseText = ClientRepairPhase.Ready.ToString();
+            RepairPhaseText = ClientRepairPhase.UpToDate.ToString();
             StatusMessage = "Client ready — have a good game.";
             VerifyProgressText = "100%";
             return;
@@ -660,7 +660,7 @@ public partial class MainViewModel : ObservableObject
             : $"Ver. {result.ManifestVersion}";
 
         ClientStatusText = result.CanStart ? "Ready" : "Repair required";
-        RepairPhaseText = result.CanStart ? ClientRepairPhase.Ready.ToString() : ClientRepairPhase.RepairRequired.ToString();
+        RepairPhaseText = result.CanStart ? ClientRepairPhase.UpToDate.ToString() : ClientRepairPhase.RepairRequired.ToString();
         StatusMessage = result.CanStart
             ? "Client ready — have a good game."
             : "Some client files need repair.";
@@ -843,14 +843,14 @@ public partial class MainViewModel : ObservableObject
     private static string PhaseToStatus(ClientRepairPhase phase) => phase switch
     {
         ClientRepairPhase.Checking => "Checking",
-        ClientRepairPhase.Ready => "Ready",
+        ClientRepairPhase.UpToDate => "Ready",
         ClientRepairPhase.RepairRequired => "Repair required",
         ClientRepairPhase.Downloading => "Downloading",
         ClientRepairPhase.Verifying => "Verifying",
         ClientRepairPhase.Applying => "Applying",
         ClientRepairPhase.UpdatingLauncher => "Updating launcher",
         ClientRepairPhase.RestartRequired => "Restarting",
-        ClientRepairPhase.Completed => "Completed",
+        ClientRepairPhase.Complete => "Completed",
         ClientRepairPhase.Cancelled => "Cancelled",
         ClientRepairPhase.Failed => "Failed",
         _ => phase.ToString()
