@@ -3,6 +3,8 @@
  * install layout the launcher works from. The defaults match the fallbacks the settings store
  * writes when a value is blank.
  */
+using Launcher.Core.Validation;
+
 namespace Launcher.Models;
 
 /// <summary>Player and channel settings read by the launcher on start and after the settings dialog.</summary>
@@ -15,7 +17,7 @@ public sealed class LauncherSettings
     public string ServerHost { get; set; } = "203.0.113.10";
 
     /// <summary>Connect Server port passed to the client as <c>/p&lt;port&gt;</c>.</summary>
-    public int ServerPort { get; set; } = 44406;
+    public int ServerPort { get; set; } = ServerEndpointValidator.RequiredConnectPort;
 
     public string WindowMode { get; set; } = "Windowed";
 

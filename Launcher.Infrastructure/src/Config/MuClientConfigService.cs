@@ -11,6 +11,7 @@ using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
 using Launcher.Core.Abstractions;
+using Launcher.Core.Validation;
 using Launcher.Models;
 using Microsoft.Extensions.Logging;
 
@@ -60,7 +61,7 @@ public sealed class MuClientConfigService : IMuClientConfigService
         string vsync = settings.VSync ? "1" : "0";
         string host = string.IsNullOrWhiteSpace(settings.ServerHost) ? "localhost" : settings.ServerHost.Trim();
         // Zero or negative ports become 44406. Larger values pass through unchanged.
-        int port = settings.ServerPort <= 0 ? 44406 : settings.ServerPort;
+        int port = settings.ServerPort <= 0 ? ServerEndpointValidator.RequiredConnectPort : settings.ServerPort;
 
         // A section missing from the text is appended at the end. A new key is added at the end of
         // its section.

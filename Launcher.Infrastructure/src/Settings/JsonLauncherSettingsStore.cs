@@ -7,6 +7,7 @@
  * instance.
  */
 using Launcher.Core.Abstractions;
+using Launcher.Core.Validation;
 using Launcher.Models;
 using Microsoft.Extensions.Logging;
 using System.Text.Json;
@@ -181,7 +182,7 @@ public sealed class JsonLauncherSettingsStore : ILauncherSettingsStore
 
         // Zero or negative ports become 44406, the same fallback the TCP status probe uses.
         if (settings.ServerPort <= 0)
-            settings.ServerPort = 44406;
+            settings.ServerPort = ServerEndpointValidator.RequiredConnectPort;
     }
 
     private static string NormalizeWebsiteUrl(string? url)

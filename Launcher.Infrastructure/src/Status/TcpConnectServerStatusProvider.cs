@@ -6,6 +6,7 @@
  */
 using System.Net.Sockets;
 using Launcher.Core.Abstractions;
+using Launcher.Core.Validation;
 using Launcher.Models;
 using Microsoft.Extensions.Logging;
 
@@ -41,7 +42,7 @@ public sealed class TcpConnectServerStatusProvider : IServerStatusProvider
         var host = string.IsNullOrWhiteSpace(settings.ServerHost)
             ? defaultConnectHost
             : settings.ServerHost.Trim();
-        var port = settings.ServerPort <= 0 ? 44406 : settings.ServerPort;
+        var port = settings.ServerPort <= 0 ? ServerEndpointValidator.RequiredConnectPort : settings.ServerPort;
 
         try
         {

@@ -8,6 +8,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Launcher.Core.Abstractions;
+using Launcher.Core.Validation;
 using Launcher.Models;
 using Microsoft.Extensions.Logging;
 
@@ -106,7 +107,7 @@ public partial class SettingsViewModel : ObservableObject
         {
             GamePath = _existing.GamePath,
             ServerHost = string.IsNullOrWhiteSpace(_existing.ServerHost) ? "127.127.127.127" : _existing.ServerHost,
-            ServerPort = _existing.ServerPort <= 0 ? 44406 : _existing.ServerPort,
+            ServerPort = _existing.ServerPort <= 0 ? ServerEndpointValidator.RequiredConnectPort : _existing.ServerPort,
             WindowMode = WindowMode,
             Resolution = Resolution,
             ClientLanguage = ClientLanguage,
@@ -123,9 +124,9 @@ public partial class SettingsViewModel : ObservableObject
             AllowUnsignedReleaseUpdates = _existing.AllowUnsignedReleaseUpdates
         };
 
-        if (updated.ServerPort != 44406)
+        if (updated.ServerPort != ServerEndpointValidator.RequiredConnectPort)
         {
-            updated.ServerPort = 44406;
+            updated.ServerPort = ServerEndpointValidator.RequiredConnectPort;
         }
 
         try
