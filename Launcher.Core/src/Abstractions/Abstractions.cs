@@ -61,17 +61,17 @@ public interface IClientRepairService
     /// from <see cref="UpdateChannelOptions.BaseUrl"/> when configured.
     /// Set <paramref name="deepVerify"/> for a full verification pass.
     /// </summary>
-    System.Threading.Tasks.Task<ClientRepairResult> RepairAsync(
+    Task<ClientRepairResult> RepairAsync(
         string installRoot,
         UpdateChannelOptions options,
         IProgress<ClientRepairProgress>? progress = null,
-        System.Threading.CancellationToken cancellationToken = default,
+        CancellationToken cancellationToken = default,
         bool deepVerify = false);
 }
 
 public interface IFileHashCache
 {
-    System.Threading.Tasks.Task LoadAsync(string installRoot, System.Threading.CancellationToken cancellationToken = default);
+    Task LoadAsync(string installRoot, CancellationToken cancellationToken = default);
 
     /// <summary>True when <paramref name="sha256"/> can be reused without re-reading the file.</summary>
     bool TryGetValid(string relativePath, long size, long lastWriteUtcTicks, out string? sha256);
@@ -80,14 +80,14 @@ public interface IFileHashCache
 
     void Remove(string relativePath);
 
-    System.Threading.Tasks.Task SaveAsync(System.Threading.CancellationToken cancellationToken = default);
+    Task SaveAsync(CancellationToken cancellationToken = default);
 }
 
 public interface IFileHasher
 {
-    System.Threading.Tasks.Task<string> ComputeSha256HexAsync(
+    Task<string> ComputeSha256HexAsync(
         string absoluteFilePath,
-        System.Threading.CancellationToken cancellationToken = default);
+        CancellationToken cancellationToken = default);
 }
 
 public interface IGameClientProcessProbe

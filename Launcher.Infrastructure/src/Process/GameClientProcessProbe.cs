@@ -76,7 +76,7 @@ public sealed class GameClientProcessProbe : IGameClientProcessProbe
                 string full;
                 try
                 {
-                    full = Path.GetFullPath(path!);
+                    full = Path.GetFullPath(path);
                 }
                 catch
                 {

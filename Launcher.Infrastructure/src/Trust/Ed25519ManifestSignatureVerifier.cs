@@ -157,7 +157,7 @@ public sealed class Ed25519ManifestSignatureVerifier : IManifestSignatureVerifie
 
         try
         {
-            var algorithm = global::NSec.Cryptography.SignatureAlgorithm.Ed25519;
+            var algorithm = SignatureAlgorithm.Ed25519;
             // If Import throws for the raw key, the catch below reports Error rather than
             // VerificationFailed.
             var publicKey = PublicKey.Import(algorithm, ed25519PublicKey, KeyBlobFormat.RawPublicKey);

@@ -123,8 +123,7 @@ public sealed class ManifestTrustStore : IManifestTrustStore
             // Parsing happens only after authenticity succeeds, and any exception, including a
             // null deserialization result, becomes RefusedUnparseable.
             var json = Encoding.UTF8.GetString(manifestUtf8Bytes);
-            var opts = ManifestJsonOptions.Create();
-            parsed = JsonSerializer.Deserialize<ClientManifest>(json, opts)
+            parsed = JsonSerializer.Deserialize<ClientManifest>(json, ManifestJsonOptions.Create())
                      ?? throw new InvalidDataException("null");
         }
         catch (Exception ex)
@@ -328,9 +327,8 @@ public sealed class ManifestTrustStore : IManifestTrustStore
         {
             // Hashes are compared case-insensitively. A mismatch means the watermark describes a
             // different manifest, so it is rebuilt from the active generation.
-            var gh = watermark.ManifestSha256;
             var actualHash = await HashGenerationManifestAsync(root, active.Value, cancellationToken).ConfigureAwait(false);
-            if (!string.Equals(gh, actualHash, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(watermark.ManifestSha256, actualHash, StringComparison.OrdinalIgnoreCase))
             {
                 watermark = await BuildWatermarkFromGenerationAsync(root, active.Value, cancellationToken).ConfigureAwait(false);
                 if (watermark is null)
@@ -476,8 +474,7 @@ public sealed class ManifestTrustStore : IManifestTrustStore
         try
         {
             var json = Encoding.UTF8.GetString(bytes);
-            var opts = ManifestJsonOptions.Create();
-            parsed = JsonSerializer.Deserialize<ClientManifest>(json, opts) ?? throw new InvalidDataException("null");
+            parsed = JsonSerializer.Deserialize<ClientManifest>(json, ManifestJsonOptions.Create()) ?? throw new InvalidDataException("null");
         }
         catch
         {

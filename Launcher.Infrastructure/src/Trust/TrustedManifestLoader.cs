@@ -46,8 +46,7 @@ public sealed class TrustedManifestLoader : ITrustedManifestLoader
         try
         {
             var json = Encoding.UTF8.GetString(auth.ManifestUtf8Bytes);
-            var options = ManifestJsonOptions.Create();
-            var parsed = JsonSerializer.Deserialize<ClientManifest>(json, options);
+            var parsed = JsonSerializer.Deserialize<ClientManifest>(json, ManifestJsonOptions.Create());
             if (parsed is null)
             {
                 return FailAfterAuth(auth, "Manifest JSON deserialized to null after authenticity succeeded.");

@@ -99,8 +99,8 @@ public sealed class TrustedManifestSnapshotProvider : ITrustedManifestSnapshotPr
         {
             // For a root-fallback snapshot, any active generation now present outranks it, so the
             // snapshot is treated as stale.
-            var gen0 = await _trustStore.TryReadActiveGenerationAsync(snapshot.InstallRoot, cancellationToken).ConfigureAwait(false);
-            if (gen0 is not null)
+            var activeGen = await _trustStore.TryReadActiveGenerationAsync(snapshot.InstallRoot, cancellationToken).ConfigureAwait(false);
+            if (activeGen is not null)
                 return false; // Root fallback must not shadow a promoted generation.
 
             return ManifestFileMatchesSnapshotMetadata(snapshot);

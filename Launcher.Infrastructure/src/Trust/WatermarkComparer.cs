@@ -41,10 +41,10 @@ public sealed class WatermarkComparer : IWatermarkComparer
         if (!ClientVersionComparer.TryCompare(clientVersion, current.ClientVersion, out var cmp, out _))
         {
             if (!DateTimeOffset.TryParse(generatedUtc, out var newTs) ||
-                !DateTimeOffset.TryParse(current.GeneratedUtc, out var curOld))
+                !DateTimeOffset.TryParse(current.GeneratedUtc, out var currentTs))
                 return WatermarkCompareOutcome.InvalidInput;
 
-            return newTs > curOld ? WatermarkCompareOutcome.Accepted : WatermarkCompareOutcome.Rollback;
+            return newTs > currentTs ? WatermarkCompareOutcome.Accepted : WatermarkCompareOutcome.Rollback;
         }
 
         if (cmp > 0)

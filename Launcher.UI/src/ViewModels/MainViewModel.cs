@@ -30,9 +30,9 @@ public partial class MainViewModel : ObservableObject
     /// Reports whether a client from a given install root is running. It is consulted before play,
     /// before repair and every time command states are recomputed.
     /// </summary>
-    private readonly Core.Abstractions.IGameClientProcessProbe _processProbe;
-    private readonly Core.Abstractions.IInstallLayoutResolver _layoutResolver;
-    private readonly Core.Abstractions.ILauncherSelfUpdateService _launcherSelfUpdate;
+    private readonly IGameClientProcessProbe _processProbe;
+    private readonly IInstallLayoutResolver _layoutResolver;
+    private readonly ILauncherSelfUpdateService _launcherSelfUpdate;
     private readonly ILogger<MainViewModel> _logger;
     /// <summary>
     /// Captured at construction so that process-launcher events raised on other threads can be
@@ -136,9 +136,9 @@ public partial class MainViewModel : ObservableObject
         ILauncherSettingsStore settingsStore,
         IServerStatusProvider serverStatusProvider,
         IGameProcessLauncher processLauncher,
-        Core.Abstractions.IGameClientProcessProbe processProbe,
-        Core.Abstractions.IInstallLayoutResolver layoutResolver,
-        Core.Abstractions.ILauncherSelfUpdateService launcherSelfUpdate,
+        IGameClientProcessProbe processProbe,
+        IInstallLayoutResolver layoutResolver,
+        ILauncherSelfUpdateService launcherSelfUpdate,
         ILogger<MainViewModel> logger)
     {
         _orchestrator = orchestrator;
@@ -675,9 +675,8 @@ public partial class MainViewModel : ObservableObject
         // Uses TrustSummary, then Summary, then empty text. The missing-executable check comes
         // before any text matching.
         var trust = result.TrustSummary ?? result.Summary ?? string.Empty;
-        var installRoot = ResolvedGamePath;
         // Uses the shown path, which a completed verify sets to the result's install root.
-        if (!File.Exists(Path.Combine(installRoot, "Main.exe")))
+        if (!File.Exists(Path.Combine(ResolvedGamePath, "Main.exe")))
         {
             return "Client not found next to the launcher. Run SyvaNia Setup, or start MellaDex from the game folder.";
         }

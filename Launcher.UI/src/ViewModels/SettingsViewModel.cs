@@ -22,7 +22,7 @@ public partial class SettingsViewModel : ObservableObject
     private readonly ILauncherSettingsStore _store;
     private readonly IMuClientConfigService _muConfig;
     private readonly ILogger<SettingsViewModel> _logger;
-    private readonly Action _onSaved;
+    private readonly Action? _onSaved;
     /// <summary>
     /// Snapshot read once in the constructor; Save copies every field the dialog does not edit from
     /// it, so store changes made while the dialog is open are overwritten.
